@@ -1,0 +1,7 @@
+using ALBELOR.MQ;
+
+namespace ALBELOR.ES;
+
+public abstract class Listener
+{
+}

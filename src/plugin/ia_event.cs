@@ -1,0 +1,12 @@
+using ALBELOR.MQ;
+using System;
+
+namespace ALBELOR.ES;
+
+/// <summary>
+/// Defines things needed by AggregateEvents
+/// </summary>
+public interface IAggregateEvent : IEvent, IMessage, IInfrastructureEvent, IAggregateMessage
+{
+    Guid ID { get; }
+}
