@@ -335,8 +335,7 @@ public class SubscriptionManager(IRepository repository, ALBELOR.MQ.IMessageBus 
                 var pm = _Repository.GetState<TProcessManager>(stateId);
                 if (pm == null)
                 {
-                    pm = new TProcessManager();
-                    pm.ID = stateId;
+                    pm = new TProcessManager { ID = stateId };
                 }
                 return pm;
             },

@@ -15,7 +15,7 @@ public class AggregateIDConverter<T> : JsonConverter<AggregateID<T>>
     /// <summary>
     /// Read a Guid from JSON
     /// </summary>
-    public override AggregateID<T>? ReadJson(JsonReader reader, Type objectType, AggregateID<T>? existingValue, bool hasExistingValue, JsonSerializer serializer)
+    public override AggregateID<T> ReadJson(JsonReader reader, Type objectType, AggregateID<T> existingValue, bool hasExistingValue, JsonSerializer serializer)
         => new AggregateID<T>(Guid.Parse((string)reader.Value!));
 
     /// <summary>

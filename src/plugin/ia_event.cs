@@ -10,3 +10,10 @@ public interface IAggregateEvent : IEvent, IMessage, IInfrastructureEvent, IAggr
 {
     Guid ID { get; }
 }
+
+/// <summary>
+/// Defines IAggregateEvent for the aggregate type it was raised for
+/// </summary>
+public interface IAggregateEvent<T> : IAggregateEvent, IInfrastructureEvent<T>
+{
+}
