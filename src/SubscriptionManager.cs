@@ -374,7 +374,11 @@ public class SubscriptionManager(IRepository repository, ALBELOR.MQ.IMessageBus 
             }
             var root = (ar as AggregateRoot<TAggregate>)!;
             var arID = root.ID.ID;
-            foreach (var @event in aggregateEvents.Where(e => e.ID == arID)) root.Apply(@event);
+            foreach (var @event in aggregateEvents.Where(e => e.ID == arID))
+            {
+                root.Apply(@event);
+                root.Version++;
+            }
             _Repository.Put(ar);
             foreach (var otherAR in aggregateEvents.Where(e => e.ID != arID).Select(e => e.ID).Distinct()) _Repository.Invalidate(otherAR);
         };

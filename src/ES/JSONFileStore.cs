@@ -110,7 +110,7 @@ public class JSONFileStore : IDisposable, IStore
         {
             return false;
         }
-        string tmpFilePath = FilePath + ".tmp";
+        string tmpFilePath = Path.ChangeExtension(FilePath, ".tmp" + Path.GetExtension(FilePath));
         StoreUpgrader? upgrader = null;
         int version = -1;
         StreamWriter writer = null!;

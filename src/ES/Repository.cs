@@ -35,6 +35,7 @@ public class Repository : IRepository
         foreach (var evnt in _Store.GetEvents(id))
         {
             aggr!.Apply(evnt);
+            aggr.Version++;
         }
         return aggregate;
     }

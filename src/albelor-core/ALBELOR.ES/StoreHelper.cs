@@ -57,7 +57,7 @@ namespace ALBELOR.ES
                 }
                 CopyDirectory(DockerInitPath, storeDirectory, true);
             }
-            var knownTypes = GetKnownTypes(types);
+            var knownTypes = GetKnownTypes(types ?? Assembly.GetCallingAssembly().GetTypes());
             Log.Info($"write to store {storePath}");
             return (storePath, knownTypes);
         }
