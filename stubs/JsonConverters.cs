@@ -8,12 +8,7 @@ namespace ALBELOR.JsonConverters;
 public abstract class IsoTextJsonConverter<T>(Func<string, T> parse) : JsonConverter<T>
 {
     public override T? ReadJson(JsonReader reader, Type objectType, T? existingValue, bool hasExistingValue, JsonSerializer serializer)
-        => reader.Value switch
-        {
-            null => default,
-            DateTime dateTime => parse(dateTime.ToString("O", CultureInfo.InvariantCulture)),
-            var text => parse(Convert.ToString(text, CultureInfo.InvariantCulture)!)
-        };
+        => reader.Value is null ? default : parse(Convert.ToString(reader.Value, CultureInfo.InvariantCulture)!);
 
     public override void WriteJson(JsonWriter writer, T? value, JsonSerializer serializer)
     {
@@ -28,16 +23,10 @@ public abstract class IsoTextJsonConverter<T>(Func<string, T> parse) : JsonConve
     }
 }
 
-public class TimeOnlyJsonConverter() : IsoTextJsonConverter<TimeOnly>(ParseTime)
-{
-    internal static TimeOnly ParseTime(string text) => TimeOnly.FromDateTime(DateTime.Parse(text, CultureInfo.InvariantCulture));
-}
+public class TimeOnlyJsonConverter() : IsoTextJsonConverter<TimeOnly>(text => TimeOnly.ParseExact(text, "O", CultureInfo.InvariantCulture));
 
-public class NullableTimeOnlyJsonConverter() : IsoTextJsonConverter<TimeOnly?>(text => TimeOnlyJsonConverter.ParseTime(text));
+public class NullableTimeOnlyJsonConverter() : IsoTextJsonConverter<TimeOnly?>(text => TimeOnly.ParseExact(text, "O", CultureInfo.InvariantCulture));
 
-public class DateOnlyJsonConverter() : IsoTextJsonConverter<DateOnly>(ParseDate)
-{
-    internal static DateOnly ParseDate(string text) => DateOnly.FromDateTime(DateTime.Parse(text, CultureInfo.InvariantCulture));
-}
+public class DateOnlyJsonConverter() : IsoTextJsonConverter<DateOnly>(text => DateOnly.ParseExact(text, "O", CultureInfo.InvariantCulture));
 
-public class NullableDateOnlyJsonConverter() : IsoTextJsonConverter<DateOnly?>(text => DateOnlyJsonConverter.ParseDate(text));
+public class NullableDateOnlyJsonConverter() : IsoTextJsonConverter<DateOnly?>(text => DateOnly.ParseExact(text, "O", CultureInfo.InvariantCulture));

@@ -77,24 +77,18 @@ public class MessageBus : IMessageBus
 
     public void Send(ICommand command) => Handle(command);
 
-    public void Publish(IEvent @event)
-    {
-        lock (Gate)
-        {
-            if (Busy)
-            {
-                Pending.Enqueue(@event);
-                return;
-            }
-            Handle(@event);
-        }
-    }
+    public void Publish(IEvent @event) => Handle(@event);
 
     // the outermost call delivers the events queued meanwhile; after a handler's exception the rest wait for the next call
     private void Handle(IMessage message)
     {
         lock (Gate)
         {
+            if (Busy && message is IEvent @event)
+            {
+                Pending.Enqueue(@event);
+                return;
+            }
             var outermost = !Busy;
             Busy = true;
             try
