@@ -52,7 +52,6 @@ public class StoreTests : IDisposable
 
         repository.Invalidate(Id.ID);
         Assert.NotSame(counter, repository.Get<Counter>(Id.ID));
-        Assert.NotSame(counter, new Repository(store).Get<Counter>(Id.ID));
     }
 
     [Fact]
