@@ -1,4 +1,6 @@
 // Stand-in for the maker's ALBELOR.MQ library (not served by any registry): message interfaces and an in-process message bus.
+using System.Runtime.ExceptionServices;
+
 namespace ALBELOR.MQ;
 
 public interface IMessage
@@ -34,7 +36,7 @@ public interface IMessageBus
 }
 
 /// <summary>
-/// In-process bus handling one message at a time. A command runs its handlers at once and their exceptions reach the sender;
+/// In-process bus handling one message at a time. A command sent from a handler runs at once and its exception reaches that sender;
 /// an event published while a message is being handled waits until the outermost Send or Publish delivers it, in order.
 /// </summary>
 public class MessageBus : IMessageBus
@@ -79,43 +81,53 @@ public class MessageBus : IMessageBus
 
     public void Publish(IEvent @event) => Handle(@event);
 
-    // the outermost call delivers the events queued meanwhile; after a handler's exception the rest wait for the next call
+    // the outermost call runs every handler of its message and of the events queued meanwhile, then throws the first exception
     private void Handle(IMessage message)
     {
         lock (Gate)
         {
-            if (Busy && message is IEvent @event)
+            if (Busy)
             {
-                Pending.Enqueue(@event);
+                if (message is IEvent @event)
+                {
+                    Pending.Enqueue(@event);
+                }
+                else
+                {
+                    Deliver(message, null);
+                }
                 return;
             }
-            var outermost = !Busy;
+            var failures = new List<Exception>();
             Busy = true;
-            try
+            Deliver(message, failures);
+            while (Pending.TryDequeue(out var next))
             {
-                Deliver(message);
-                while (outermost && Pending.TryDequeue(out var next))
-                {
-                    Deliver(next);
-                }
+                Deliver(next, failures);
             }
-            finally
+            Busy = false;
+            if (failures.Count > 0)
             {
-                if (outermost)
-                {
-                    Busy = false;
-                }
+                ExceptionDispatchInfo.Throw(failures[0]);
             }
         }
     }
 
-    private void Deliver(IMessage message)
+    // without a list of failures the first exception reaches the sender at once
+    private void Deliver(IMessage message, List<Exception>? failures)
     {
         if (Handlers.TryGetValue(message.GetType(), out var list))
         {
             foreach (var subscription in list.ToArray())
             {
-                subscription.Handler(message);
+                try
+                {
+                    subscription.Handler(message);
+                }
+                catch (Exception ex) when (failures is not null)
+                {
+                    failures.Add(ex);
+                }
             }
         }
     }

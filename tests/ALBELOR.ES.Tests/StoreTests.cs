@@ -92,6 +92,10 @@ public class StoreTests : IDisposable
         {
             store.WriteEvent(new Incremented(Id, 1));
             store.WriteState(new Bonus { ID = Id.ID, Seen = 7 });
+            store.GetStoreSize();
+            File.Copy(path, Path.Combine(Folder, "copy" + extension));
+            using var copy = JSONFileStore.OpenStream(Path.Combine(Folder, "copy" + extension));
+            Assert.Contains($"\"$type\":\"Incremented\",\"Amount\":1,\"ID\":\"{Id.ID}\"", copy.ReadToEnd());
         }
         using (var store = new JSONFileStore(path, types))
         {

@@ -47,11 +47,12 @@ public class SubscriptionManagerTests
     [Fact]
     public void BatchStopsAtAFailureUnlessItContinuesOnException()
     {
-        Start(typeof(Counter));
+        Start(typeof(Counter), typeof(Totals));
         ICommand[] commands = [new Increment(Id, 1), new Increment(Id, 0), new Increment(Id, 2)];
 
         Assert.Throws<BCException<Counter>>(() => Bus.Send(new BatchCommand(commands)));
         Assert.Equal([1], Stored().Select(e => e.Amount));
+        Assert.Equal(1, Totals.Instance.Of[Id.ID]);
 
         Bus.Send(new BatchCommand(true, commands));
         Assert.Equal([1, 1, 2], Stored().Select(e => e.Amount));
