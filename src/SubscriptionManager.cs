@@ -183,8 +183,8 @@ public class SubscriptionManager(IRepository repository, ALBELOR.MQ.IMessageBus 
         if (constructors.Length != 1) throw new Exception("multiple constructors found");
         var constructor = constructors[0];
         var parameters = constructor.GetParameters();
-        if (parameters.Length != 0 && !parameters.All(p => this.FinishedProjections.ContainsKey(p.ParameterType))) return false;
-        instance = constructor.Invoke(parameters.Select(p => this.FinishedProjections.GetValueOrDefault(p.ParameterType)).ToArray());
+        if (parameters.Length != 0 && !parameters.All(p => this.FinishedProjections.Values.Any(p.ParameterType.IsInstanceOfType))) return false;
+        instance = constructor.Invoke(parameters.Select(p => this.FinishedProjections.Values.FirstOrDefault(p.ParameterType.IsInstanceOfType)).ToArray());
         return true;
     }
 

@@ -367,7 +367,8 @@ public class JSONFileStore : IDisposable, IStore
 
     public T? GetState<T>(Guid id) where T : IState
     {
-        return (T?)_States.GetValueOrDefault((id, typeof(T)));
+        lock (WriterLock)
+            return (T?)_States.GetValueOrDefault((id, typeof(T)));
     }
 
     public void WriteState<T>(T state) where T : IState

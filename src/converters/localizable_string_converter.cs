@@ -138,7 +138,7 @@ public class LocalizableStringConverter : JsonConverter
             if (!string.IsNullOrWhiteSpace(enValueByName))
             {
                 ls = ls.SetValue(lang, enValueByName);
-                break;
+                continue;
             }
 
             // flexible: try ISO code
@@ -149,7 +149,7 @@ public class LocalizableStringConverter : JsonConverter
                 if (!string.IsNullOrWhiteSpace(enValueByCode))
                 {
                     ls = ls.SetValue(lang, enValueByCode);
-                    break;
+                    continue;
                 }
             }
 
@@ -159,7 +159,7 @@ public class LocalizableStringConverter : JsonConverter
             if (!string.IsNullOrWhiteSpace(enValueByIndex))
             {
                 ls = ls.SetValue(lang, enValueByIndex);
-                break;
+                continue;
             }
         }
 
@@ -198,9 +198,6 @@ public class LocalizableStringConverter : JsonConverter
 
             // End the array
             sb.Append("]");
-
-            // We have to manually add these since this is a raw value write.
-            sb.Append(",");
         }
 
         writer.WriteRawValue(sb.ToString());

@@ -1,5 +1,7 @@
+using ALBELOR.ES.Converters;
 using ALBELOR.MQ;
 using ALBELOR.Sys;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 // static state (projection instances, the language, listeners) is shared, so the tests run one at a time
@@ -32,9 +34,18 @@ public record Increment(AggregateID<Counter> ID, int Amount) : AggregateCommand<
 public record Incremented(AggregateID<Counter> ID, int Amount) : AggregateEvent<Counter>(ID);
 
 public record Described(AggregateID<Counter> ID, LocalizableString Name, DateOnly Day, TimeOnly Time, DateOnly? OptionalDay, TimeOnly? OptionalTime)
-    : AggregateEvent<Counter>(ID);
+    : AggregateEvent<Counter>(ID)
+{
+    [JsonConverter(typeof(LocalizableStringConverter))]
+    public LocalizableString[]? Aliases { get; init; }
+}
 
-public class Totals : Projection<Totals>
+public interface ITotals
+{
+    Dictionary<Guid, int> Of { get; }
+}
+
+public class Totals : Projection<Totals>, ITotals
 {
     public Dictionary<Guid, int> Of { get; } = [];
     public List<Incremented> Seen { get; } = [];
@@ -52,6 +63,11 @@ public class Totals : Projection<Totals>
 public class Report(Totals totals) : Projection<Report>
 {
     public Totals Totals { get; } = totals;
+}
+
+public class Overview(ITotals totals) : Projection<Overview>
+{
+    public ITotals Totals { get; } = totals;
 }
 
 public class Chicken(Egg egg) : Projection<Chicken>

@@ -108,8 +108,25 @@ public class StoreTests : IDisposable
         Assert.Equal(1, Assert.IsType<Incremented>(events[0]).Amount);
         var back = Assert.IsType<Described>(events[1]);
         Assert.Equal(described.Name, back.Name);
-        Assert.Equal(described with { Name = back.Name }, back);
+        Assert.Equal(described with { Name = back.Name, Aliases = back.Aliases }, back);
         Assert.Equal(events, reopened.GetEvents(Id.ID));
+    }
+
+    [Fact]
+    public void FileStoreReadsEveryTranslationOfATextAndListsOfTexts()
+    {
+        var path = Path.Combine(Folder, "store.db");
+        var name = new LocalizableString().SetValue(Languages.English, "name").SetValue(Languages.German, "Name");
+        using (var store = new JSONFileStore(path, [typeof(Described)]))
+        {
+            store.WriteEvent(new Described(Id, name, default, default, null, null) { Aliases = [name, name] });
+        }
+        File.WriteAllText(path, File.ReadAllText(path).Replace("\"Name\":[{\"en\":\"name\"},{\"de\":\"Name\"}]", "\"Name\":{\"en\":\"name\",\"de\":\"Name\"}"));
+
+        using var reopened = new JSONFileStore(path, [typeof(Described)]);
+        var back = Assert.IsType<Described>(Assert.Single(reopened.GetAllEvents()));
+        Assert.Equal(name, back.Name);
+        Assert.Equal([name, name], back.Aliases!);
     }
 
     [Fact]

@@ -63,10 +63,11 @@ public class SubscriptionManagerTests
     {
         Store.WriteEvent(new Incremented(Id, 4));
 
-        var manager = Start(typeof(Report), typeof(Totals));
+        var manager = Start(typeof(Report), typeof(Overview), typeof(Totals));
 
         Assert.Same(Totals.Instance, manager.Get<Totals>());
         Assert.Same(Totals.Instance, Report.Instance.Totals);
+        Assert.Same(Totals.Instance, Overview.Instance.Totals);
         Assert.Equal(4, Totals.Instance.Of[Id.ID]);
         Assert.True(Totals.Instance.Initialized);
         var holder = new Holder();

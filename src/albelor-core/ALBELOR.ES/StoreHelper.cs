@@ -41,9 +41,10 @@ namespace ALBELOR.ES
                 File.Delete(storePath);
             }
             var storeDirectory = Path.GetDirectoryName(storePath);
-            if (Directory.Exists(DockerInitPath))
+            if (Directory.Exists(DockerInitPath) && !File.Exists(storePath))
             {
                 Log.Info($"importing existing db from {DockerInitPath}");
+                Directory.CreateDirectory(storeDirectory);
                 var oldEntries = Directory.GetFileSystemEntries(storeDirectory);
                 if (oldEntries.Length > 0)
                 {
