@@ -108,7 +108,7 @@ public class StoreTests : IDisposable
         Assert.Equal(1, Assert.IsType<Incremented>(events[0]).Amount);
         var back = Assert.IsType<Described>(events[1]);
         Assert.Equal(described.Name, back.Name);
-        Assert.Equal(described with { Name = back.Name, Aliases = back.Aliases }, back);
+        Assert.Equal(described with { Name = back.Name }, back);
         Assert.Equal(events, reopened.GetEvents(Id.ID));
     }
 
