@@ -68,9 +68,9 @@ public class SubscriptionManager(IRepository repository, ALBELOR.MQ.IMessageBus 
             SubscribeListenerEvents(listener);
         }
         var workerTypes = target.Where(typeof(Worker).IsAssignableFrom).ToArray();
-        foreach (var workers in workerTypes)
+        foreach (var workerType in workerTypes)
         {
-            InitWorkers(workers);
+            InitWorkers(workerType);
         }
         this.RegisteredTypes.AddRange(target);
         Log.Info($"subscription manager run finished in {Stopwatch.GetElapsedTime(start)}");
@@ -119,7 +119,7 @@ public class SubscriptionManager(IRepository repository, ALBELOR.MQ.IMessageBus 
             if (!TryCreateInstanceWithProjectionParameters(type, out var instance)) return;
             if (instance is null) throw new Exception("error while creating projection instance");
             type.GetProperty("Instance", StaticFlags | BindingFlags.FlattenHierarchy)!.SetValue(null, instance);
-            var events = SubscribeProjectionEvents(type, instance).Select(e => e);
+            var events = SubscribeProjectionEvents(type, instance);
             foreach (var e in events) projectedEvents.Add(e);
             this.FinishedProjections.Add(type, instance);
         }
@@ -139,7 +139,7 @@ public class SubscriptionManager(IRepository repository, ALBELOR.MQ.IMessageBus 
         var stats = new Dictionary<Type, (int EventCount, TimeSpan ProcessTime)>();
         foreach (var e in store.GetAllEvents())
         {
-            var type = ((object)e).GetType();
+            var type = e.GetType();
             if (projectedEvents.Contains(type))
             {
                 var start = Stopwatch.GetTimestamp();
@@ -165,7 +165,7 @@ public class SubscriptionManager(IRepository repository, ALBELOR.MQ.IMessageBus 
         foreach (var kvp in stats.OrderByDescending(kvp => kvp.Value.EventCount).Take(limit))
             AppendProjectionStatsLine(kvp, result);
         result.AppendLine($"top {limit} events by elapsed time:");
-        foreach (var kvp in stats.OrderByDescending(kvp => kvp.Value.ProcessTime).Take(10))
+        foreach (var kvp in stats.OrderByDescending(kvp => kvp.Value.ProcessTime).Take(limit))
             AppendProjectionStatsLine(kvp, result);
         Log.Info(result.ToString());
     }
