@@ -193,8 +193,7 @@ public class LocalizableStringConverter : JsonConverter
             sb.Append("[");
 
             // Write each LocalizableString...each string is wrapped in an object to hold it's language
-            var tmp = localizableStrings.Select(WriteJsonLocalizableString).ToList();
-            sb.Append(string.Join(",", tmp));
+            sb.Append(string.Join(",", localizableStrings.Select(WriteJsonLocalizableString)));
 
             // End the array
             sb.Append("]");
@@ -213,8 +212,7 @@ public class LocalizableStringConverter : JsonConverter
         // Start the array
         sb.Append("[");
         // Add each IntlString on the Value list (well, the Value property)
-        var s = localizableString.Select(WriteJsonLocalizedString).ToList();
-        sb.Append(string.Join(",", s));
+        sb.Append(string.Join(",", localizableString.Select(WriteJsonLocalizedString)));
 
         // End the array
         sb.Append("]");
